@@ -12,7 +12,6 @@ using System.Web;
 using CalteVel.Common;
 using CalteVel.Constants;
 using CalteVel.Model;
-using CalteVel.MVVM;
 using CalteVel.Properties;
 using CalteVel.Web;
 using GalaSoft.MvvmLight.Command;
@@ -329,6 +328,16 @@ namespace CalteVel.ViewModel
             return result;
         }
 
+        /// <summary>
+        /// The forced sign-out when the session is lost; the remembered site and e-mail stay, and
+        /// callers show their own message after it.
+        /// </summary>
+        public new SignOutResult SignOut(bool silently)
+        {
+            base.SignOut(false);
+            return new SignOutResult();
+        }
+
         public void SignOutCleanUp()
         {
             if (Results != null)
@@ -472,7 +481,7 @@ namespace CalteVel.ViewModel
                 if (!string.IsNullOrWhiteSpace(item.cadblockimage) && cadBlockImageVisibility)
                 {
                     if (!File.Exists(Path.Combine(imageDirectory, fileName)))
-                        FileHandler.DownloadImage(imageLocation, imageDirectory, fileName);
+                        FileHandler.DownloadImage(imageLocation, imageDirectory, fileName, CancellationToken.None);
 
                     sc.Send(o => item.cadBlockThumbnail = o as string, Path.Combine(imageDirectory, fileName));
                 }

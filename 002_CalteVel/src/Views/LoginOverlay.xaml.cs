@@ -1,6 +1,6 @@
+using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
 using GalaSoft.MvvmLight.Threading;
-using CalteVel.Messages;
 using CalteVel.ViewModel;
 using System;
 using System.Diagnostics;
@@ -49,6 +49,7 @@ namespace CalteVel.Views
 
         private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
         {
+            SimpleIoc.Default.GetInstance<MainViewModel>().Password = PasswordBox.Password;
             if (string.IsNullOrWhiteSpace(PasswordBox.Password))
             {
                 PasswordBoxWater.Visibility = Visibility.Visible;

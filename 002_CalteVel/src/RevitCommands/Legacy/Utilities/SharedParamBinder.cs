@@ -4,6 +4,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
+using Binding = Autodesk.Revit.DB.Binding;
 
 namespace CalteVel.RevitCommands.Legacy.Utilities
 {
