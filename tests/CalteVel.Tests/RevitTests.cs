@@ -76,7 +76,7 @@ namespace CalteVel.Tests
         public void ResetColoursClearsOnlyTheLibraryFamiliesOverrides()
         {
             var doc = NewModel();
-            TestSession.Main.Site = "http://127.0.0.1/";
+            TestSession.OnUi(() => TestSession.Main.Site = "http://127.0.0.1/");
             var red = new OverrideGraphicSettings().SetProjectionLineColor(new Color(255, 0, 0));
             FamilyInstance Place(string url)
             {

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using CalteVel.Properties;
 using CalteVel.ViewModel;
 using CalteVel.Web;
@@ -14,8 +16,8 @@ using Xunit;
 namespace CalteVel.Tests
 {
     /// <summary>
-    /// What App() and App.xaml do at start-up (DispatcherHelper, the locator), local folders in a temp
-    /// folder, and the family-library site stand-in on a free loopback port.
+    /// What App() and App.xaml do at start-up (DispatcherHelper, the locator) on a UI thread of its own,
+    /// local folders in a temp folder, and the family-library site stand-in on a free loopback port.
     /// </summary>
     static class TestSession
     {
@@ -26,12 +28,19 @@ namespace CalteVel.Tests
 
         static TestSession()
         {
-            DispatcherHelper.Initialize();
             Settings.Default.LocalLibrary = Path.Combine(Root, "Library");
             Settings.Default.SearchResults = Path.Combine(Root, "Results");
             Directory.CreateDirectory(Settings.Default.LocalLibrary);
             Directory.CreateDirectory(Settings.Default.SearchResults);
-            Locator = new ViewModelLocator();
+            ViewModelLocator locator = null;
+            OnUi(() =>
+            {
+                DispatcherHelper.Initialize();
+                locator = new ViewModelLocator();
+                // The pane's DataContext creates it on the UI thread.
+                Assert.NotNull(locator.Main);
+            });
+            Locator = locator;
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -45,11 +54,69 @@ namespace CalteVel.Tests
 
         public static MainViewModel Main => Locator.Main;
 
+        public static void OnUi(Action action)
+        {
+            UiThread.Run(action);
+        }
+
         /// <summary>Signs the add-in's shared web client in, as MainViewModel.DoSignIn does.</summary>
         public static void SignIn()
         {
             ICONAPI.SignOut();
             Assert.True(ICONAPI.SignIn("alice.architect@example.com", "Alice-Revit-2024").Result);
+        }
+    }
+
+    /// <summary>
+    /// A UI thread with its own synchronization context, so awaits in the view models come back to it.
+    /// </summary>
+    static class UiThread
+    {
+        static readonly BlockingCollection<Action> uiQueue = new BlockingCollection<Action>();
+        static readonly UiContext uiContext = new UiContext();
+        static readonly Thread uiThread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(uiContext);
+            foreach (var action in uiQueue.GetConsumingEnumerable())
+                action();
+        }) { IsBackground = true };
+
+        static UiThread()
+        {
+            uiThread.Start();
+        }
+
+        /// <summary>
+        /// Runs the action on the UI thread, as a view's bindings and commands would, and waits for it.
+        /// </summary>
+        public static void Run(Action action)
+        {
+            uiContext.Send(_ => action(), null);
+        }
+
+        sealed class UiContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                uiQueue.Add(() => callback(state));
+            }
+
+            public override void Send(SendOrPostCallback callback, object state)
+            {
+                if (Thread.CurrentThread == uiThread)
+                {
+                    callback(state);
+                    return;
+                }
+                Exception error = null;
+                using (var done = new ManualResetEventSlim())
+                {
+                    Post(s => { try { callback(s); } catch (Exception e) { error = e; } finally { done.Set(); } }, state);
+                    done.Wait();
+                }
+                if (error != null)
+                    throw new AggregateException(error);
+            }
         }
     }
 }
