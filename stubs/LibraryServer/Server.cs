@@ -56,6 +56,15 @@ namespace LibraryServer
                 }
         }
 
+        // The add-in shows an item's thumbnail as sent, so it goes out as an address on this site's own host and port.
+        static JToken WithSiteThumbnail(JToken item, Uri requested)
+        {
+            var copy = item.DeepClone();
+            var thumbnail = (string)copy["thumbnail"];
+            if (!string.IsNullOrEmpty(thumbnail)) copy["thumbnail"] = new Uri(new Uri(requested.GetLeftPart(UriPartial.Authority) + "/"), thumbnail).ToString();
+            return copy;
+        }
+
         JToken Load(string name)
         {
             using (var r = new JsonTextReader(new StreamReader(Path.Combine(root, name), Encoding.UTF8)) { DateParseHandling = DateParseHandling.None })
@@ -144,7 +153,7 @@ namespace LibraryServer
                 if (string.IsNullOrEmpty(function) && get)
                 {
                     if (query["RevitVersion"] != null) SendJson(res, fullSearch);
-                    else SendJson(res, new JObject { ["ItemsList"] = new JArray(items.Where(i => Matches(i, query))) });
+                    else SendJson(res, new JObject { ["ItemsList"] = new JArray(items.Where(i => Matches(i, query)).Select(i => WithSiteThumbnail(i, req.Url))) });
                     return;
                 }
                 if ("GetItemSpec".Equals(function, StringComparison.OrdinalIgnoreCase) && req.HttpMethod == "POST") { ItemSpecs(req, res); return; }

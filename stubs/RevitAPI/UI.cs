@@ -107,8 +107,9 @@ namespace Autodesk.Revit.UI
         {
             if (id == null || provider == null) throw new ArgumentNullException(id == null ? nameof(id) : nameof(provider));
             if (application.panes.ContainsKey(id)) throw new ArgumentException("Pane registered already.");
-            provider.SetupDockablePane(new DockablePaneProviderData());
-            application.panes[id] = new DockablePane(title, false);
+            var data = new DockablePaneProviderData();
+            provider.SetupDockablePane(data);
+            application.panes[id] = new DockablePane(title, false, data);
         }
     }
 
@@ -172,8 +173,11 @@ namespace Autodesk.Revit.UI
     public class DockablePane
     {
         readonly string title;
+        readonly DockablePaneProviderData data;
         bool shown;
-        internal DockablePane(string title, bool shown) { this.title = title; this.shown = shown; }
+        internal DockablePane(string title, bool shown, DockablePaneProviderData data = null) { this.title = title; this.shown = shown; this.data = data; }
+        // The stand-in's own member: the element the provider set up, for a host that shows the pane.
+        public object FrameworkElement => data?.FrameworkElement;
         public string GetTitle() => title;
         public void Show() => shown = true;
         public void Hide() => shown = false;
