@@ -28,10 +28,6 @@ namespace CalteVel.Tests
 
         static TestSession()
         {
-            Settings.Default.LocalLibrary = Path.Combine(Root, "Library");
-            Settings.Default.SearchResults = Path.Combine(Root, "Results");
-            Directory.CreateDirectory(Settings.Default.LocalLibrary);
-            Directory.CreateDirectory(Settings.Default.SearchResults);
             ViewModelLocator locator = null;
             OnUi(() =>
             {
@@ -41,6 +37,11 @@ namespace CalteVel.Tests
                 Assert.NotNull(locator.Main);
             });
             Locator = locator;
+            // After MainViewModel.LoadSettings, whose first-run Upgrade reloads the settings.
+            Settings.Default.LocalLibrary = Path.Combine(Root, "Library");
+            Settings.Default.SearchResults = Path.Combine(Root, "Results");
+            Directory.CreateDirectory(Settings.Default.LocalLibrary);
+            Directory.CreateDirectory(Settings.Default.SearchResults);
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
