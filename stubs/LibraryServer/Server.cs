@@ -31,6 +31,7 @@ namespace LibraryServer
         readonly JArray users, items, specs;
         readonly JObject fullSearch;
         readonly HashSet<string> servedFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        readonly HashSet<string> thumbnails = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         readonly object sync = new object();
         readonly Dictionary<string, string> liveTokens = new Dictionary<string, string>(); // token -> email
         readonly Dictionary<string, string> tokenOf = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // email -> token
@@ -53,6 +54,7 @@ namespace LibraryServer
                 {
                     var p = (string)item[f];
                     if (!string.IsNullOrEmpty(p) && p.Contains("/")) servedFolders.Add(p.Substring(0, p.IndexOf('/')));
+                    if (f == "thumbnail" && !string.IsNullOrEmpty(p)) thumbnails.Add(p);
                 }
         }
 
@@ -136,6 +138,9 @@ namespace LibraryServer
                 if ("CADAuth".Equals(function, StringComparison.OrdinalIgnoreCase)) { Authenticate(req, res); return; }
                 Send(res, 404, "text/plain", "Not found"); return;
             }
+
+            // Item thumbnails are loaded by the pane's Image, which sends no token.
+            if (get && thumbnails.Contains(path)) { ServeFile(path, res); return; }
 
             var token = req.Headers["Cookie-ICON-Auth"];
             lock (sync)
