@@ -28,8 +28,9 @@ namespace CustomActionLibrary
 
                 AddFileSecurity(directoryName);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                throw new InstallException("The permissions of ICONParameters.txt could not be set.", e);
             }
         }
 
@@ -55,9 +56,9 @@ namespace CustomActionLibrary
         {
             string parameterPath = path + "\\ICONParameters.txt";
             FileSecurity fileSecurity = File.GetAccessControl(parameterPath);
-            SecurityIdentifier allUserSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            SecurityIdentifier allUserSid = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
             var allUser = allUserSid.Translate(typeof(NTAccount));
-            fileSecurity.AddAccessRule(new FileSystemAccessRule(allUser, FileSystemRights.FullControl, AccessControlType.Allow));
+            fileSecurity.AddAccessRule(new FileSystemAccessRule(allUser, FileSystemRights.Modify, AccessControlType.Allow));
             File.SetAccessControl(parameterPath, fileSecurity);
         }
 

@@ -25,6 +25,7 @@ using System.Net.Http;
 using System.Web;
 using System.Runtime.CompilerServices;
 using System.Net.NetworkInformation;
+using GalaSoft.MvvmLight.Threading;
 
 namespace CalteVel
 {
@@ -87,11 +88,17 @@ namespace CalteVel
             else
             {
                 this.app = System.Windows.Application.Current as App;
+                if (this.app == null)
+                {
+                    // Another add-in's application: give it what App() and App.xaml give the views.
+                    DispatcherHelper.Initialize();
+                    System.Windows.Application.Current.Resources["Locator"] = new ViewModelLocator();
+                    System.Windows.Application.Current.Resources["BooleanToVisibilityConverter"] = new BooleanToVisibilityConverter();
+                }
+                this.mainWindow = new ICONBIM();
             }
 
             var paneData = new DockablePaneProviderData();
-            // When an App already existed, mainWindow is still null here and null is what gets
-            // registered.
             paneData.FrameworkElement = this.mainWindow;
             paneData.InitialState = new DockablePaneState();
             paneData.InitialState.DockPosition = DockPosition.Tabbed;

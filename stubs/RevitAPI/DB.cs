@@ -289,6 +289,7 @@ namespace Autodesk.Revit.DB
         }
         public TransactionStatus Commit() => Close(TransactionStatus.Committed);
         public TransactionStatus RollBack() => Close(TransactionStatus.RolledBack);
+        public TransactionStatus GetStatus() => status;
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
 
         TransactionStatus Close(TransactionStatus to)

@@ -112,11 +112,32 @@ namespace CalteVel.Tests
             var window = new Family(doc, "Window", BuiltInCategory.OST_Windows);
             var windowType = new FamilySymbol(doc, window, "Window");
 
-            SharedParamBinder.BindICONFamilyVersion(door, 4, uiApp, true);
-            SharedParamBinder.BindICONFamilyVersion(window, 7, uiApp, true);
+            Assert.True(SharedParamBinder.BindICONFamilyVersion(door, 4, uiApp, true));
+            Assert.True(SharedParamBinder.BindICONFamilyVersion(window, 7, uiApp, true));
 
             Assert.Equal("4", doorType.LookupParameter("ICONFamilyVersion").AsString());
             Assert.Equal("7", windowType.LookupParameter("ICONFamilyVersion").AsString());
+        }
+
+        [Fact]
+        public void AFamilyVersionBoundToInstancesIsNotTakenForATypeBinding()
+        {
+            var doc = NewModel();
+            var uiApp = new UIApplication(doc.Application);
+            var door = new Family(doc, "Door", BuiltInCategory.OST_Doors);
+            new FamilySymbol(doc, door, "Door");
+            var categories = doc.Application.Create.NewCategorySet();
+            categories.Insert(door.FamilyCategory);
+            var definition = SharedParamBinder.GetOrCreateSharedParamDefinition(SharedParamBinder.GetOrCreateSharedParamsGroup(
+                SharedParamBinder.GetOrCreateSharedParamsFile(doc.Application), "ICON"), SpecTypeId.String.Text, "ICONFamilyVersion", true);
+            using (var t = new Transaction(doc, "Bind"))
+            {
+                t.Start();
+                doc.ParameterBindings.Insert(definition, doc.Application.Create.NewInstanceBinding(categories));
+                t.Commit();
+            }
+
+            Assert.False(SharedParamBinder.BindICONFamilyVersion(door, 4, uiApp, true));
         }
 
         [Fact]
@@ -132,6 +153,11 @@ namespace CalteVel.Tests
                 Assert.True(SharedParamBinder.UpdateParameter(type, "Thickness", "0.3", doc, false));
                 t.Commit();
             }
+
+            // The refused value's own transaction is rolled back, so the next update can start one.
+            Assert.False(SharedParamBinder.UpdateParameter(type, "Thickness", "thick", doc, true));
+            Assert.True(SharedParamBinder.UpdateParameter(type, "Thickness", "0.4", doc, true));
+            Assert.Equal(0.4, type.LookupParameter("Thickness").AsDouble());
         }
 
         [Fact]

@@ -58,6 +58,7 @@ namespace CalteVel.Tests
             var second = await SignedInClient();
 
             await Assert.ThrowsAsync<WebServices.NotAuthenticatedException>(() => Search(first, "door"));
+            Assert.Throws<WebServices.NotAuthenticatedException>(() => first.getFromUrlNonAsync<Items>(Queries.FullSearch.AddQuery("Keyword", "door")));
             Assert.NotEmpty((await Search(second, "door")).ItemsList);
         }
 
@@ -87,6 +88,8 @@ namespace CalteVel.Tests
                 viewModel.Shortlist.ItemsList.Add(wc);
                 viewModel.Shortlist.ItemsList.Add(door);
                 viewModel.CancelCloseButtonText = "";
+                // The shortlist outlives a search that came back with nothing.
+                viewModel.Results = null;
 
                 viewModel.CopyCommand.Execute(null);
             });

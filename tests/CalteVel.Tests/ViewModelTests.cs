@@ -93,6 +93,15 @@ namespace CalteVel.Tests
             TestSession.OnUi(() => viewModel.ClearShortlistCommand.Execute(null));
             Assert.Empty(viewModel.Shortlist.ItemsList);
             Assert.All(viewModel.Results.ItemsList, x => Assert.False(x.isinshortlist));
+
+            // After a search that came back with nothing.
+            TestSession.OnUi(() =>
+            {
+                viewModel.SelectedResult = items.ItemsList[0];
+                viewModel.Results = null;
+                viewModel.RemoveItem.Execute(items.ItemsList[0]);
+            });
+            Assert.Empty(viewModel.Shortlist.ItemsList);
         }
     }
 }

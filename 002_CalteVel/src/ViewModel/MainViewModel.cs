@@ -367,7 +367,9 @@ namespace CalteVel.ViewModel
                 url = url.AddQuery("SupplierID", SelectedSupplier.id);
             }
 
-            if (SelectedDepartment.id != null)
+            // With a department code chosen, the department is added below.
+            if (SelectedDepartment != null && SelectedDepartment.id != null
+                && (SelectedDepartmentCode == null || SelectedDepartmentCode.name == Resources.DefaultDropdownText))
             {
                 url = url.AddQuery("DepartmentID", SelectedDepartment.id);
             }
@@ -437,7 +439,7 @@ namespace CalteVel.ViewModel
             if (results != null)
             {
                 // cheap fix to clear bad responses
-                results.ItemsList = new ObservableCollection<Item>(results.ItemsList.Where(x => !string.IsNullOrWhiteSpace(x.displayname)));
+                results.ItemsList = new ObservableCollection<Item>((results.ItemsList ?? new ObservableCollection<Item>()).Where(x => !string.IsNullOrWhiteSpace(x.displayname)));
             }
 
             if ((results != null) && (results.ItemsList != null) && (results.ItemsList.Any()))
@@ -495,7 +497,7 @@ namespace CalteVel.ViewModel
             if (Shortlist.ItemsList.Contains(item))
             {
                 Shortlist.ItemsList.Remove(item);
-                var itemInSearch = Results.ItemsList
+                var itemInSearch = Results?.ItemsList
                     .Where(x => x.isinshortlist && (x.fullfilename == item.fullfilename))
                     .FirstOrDefault();
                 if (itemInSearch != null)
@@ -642,6 +644,7 @@ namespace CalteVel.ViewModel
                 var localLibrary = Settings.Default.LocalLibrary;
                 var searchResults = Settings.Default.SearchResults;
 
+                Directory.CreateDirectory(searchResults);
                 foreach (var fi in new DirectoryInfo(searchResults).GetFiles())
                 {
                     fi.Delete();
@@ -672,7 +675,7 @@ namespace CalteVel.ViewModel
                             item.status = FileStatus.Current;
                             Shortlist.ItemsList.RemoveAt(i);
                             Shortlist.ItemsList.Insert(i, item);
-                            if (Results.ItemsList.Contains(item))
+                            if (Results != null && Results.ItemsList.Contains(item))
                             {
                                 var resultIndex = Results.ItemsList.IndexOf(item);
                                 var result = Results.ItemsList[resultIndex];
@@ -683,7 +686,13 @@ namespace CalteVel.ViewModel
                         }
                         catch (Exception)
                         {
+                            // A cancelled download is not listed as a failure.
+                            if (CTS.IsCancellationRequested)
+                            {
+                                break;
+                            }
                             fileDownloadErrors.Add(item.displayname);
+                            ProgressValue++;
                             continue;
                         }
                     }

@@ -200,8 +200,8 @@ namespace CalteVel.Web
         }
 
         /// <summary>
-        /// Synchronous variant that blocks on the request. Exceptions arrive wrapped in
-        /// AggregateException, so only the final catch-all is reached.
+        /// Synchronous variant that blocks on the request; errors are handled as in
+        /// GetAndHandleErrorsAsync.
         /// </summary>
         public static T GetAndHandleErrors<T>(Uri uri)
         {
@@ -243,7 +243,7 @@ namespace CalteVel.Web
         }
 
         /// <summary>
-        /// Synchronous form post with the same blocking and exception-wrapping behaviour as
+        /// Synchronous form post with the same blocking and error handling as
         /// GetAndHandleErrors.
         /// </summary>
         public static T PostAndHandleErrors<T>(Uri uri, HttpContent content)

@@ -146,19 +146,19 @@ namespace CalteVel.Web
 
         public T getFromUrlNonAsync<T>(Uri uri)
         {
-                HttpResponseMessage response = httpClient.GetAsync(uri).Result;
-            return WebResponseToType<T>(response).Result;
+                HttpResponseMessage response = httpClient.GetAsync(uri).GetAwaiter().GetResult();
+            return WebResponseToType<T>(response).GetAwaiter().GetResult();
 
         }
 
         public T formPostToUrl<T>(Uri uri, HttpContent content)
         {
-            HttpResponseMessage response = httpClient.PostAsync(uri, content).Result;
+            HttpResponseMessage response = httpClient.PostAsync(uri, content).GetAwaiter().GetResult();
 
             Task<T> result = WebResponseToType<T>(response);
 
             // The async method never returns null, so this always waits on the result.
-            return result == null ? Activator.CreateInstance<T>() : result.Result;
+            return result == null ? Activator.CreateInstance<T>() : result.GetAwaiter().GetResult();
 
         }
 

@@ -485,13 +485,15 @@ namespace CalteVel.RevitCommands.Legacy.Services
                         {                            
                             // When the user chose No, elements that had no family version get
                             // version 1 instead of the latest one; a version of -1 is left as
-                            // returned.
+                            // returned. The spec is copied first, as types that have a version may
+                            // share it.
                             if(fe.Count > 0 && !setFamilyVersion && !clear && !cancel)
                             {
-                                if(fe.Any(x => x.Classification == combinedClassification))
+                                if(string.IsNullOrWhiteSpace(ICON_FAMILYVERSION))
                                 {
                                     if (accessor.ICONFamilyVersion != -1)
                                     {
+                                        accessor = JsonConvert.DeserializeObject<ItemSpec>(JsonConvert.SerializeObject(accessor));
                                         accessor.ICONFamilyVersion = 1;
                                     }
                                 }
@@ -887,12 +889,12 @@ namespace CalteVel.RevitCommands.Legacy.Services
         /// <summary>
         /// Reads the type's classification from the shared URL parameter found by
         /// getSharedParameterID, falling back to the built-in model URL parameter when that is
-        /// missing or empty, and returns at most the last 8 characters. Depends on
-        /// boundParameterName having been set by an earlier scan in the same session.
+        /// missing or empty, and returns at most the last 8 characters. Until an earlier scan in the
+        /// same session has set boundParameterName, only the built-in parameter is read.
         /// </summary>
         private static string getItemClassification(Element element)
         {
-            Parameter param = element.LookupParameter(boundParameterName);
+            Parameter param = boundParameterName == null ? null : element.LookupParameter(boundParameterName);
             string item_string = string.Empty;
             string item_classification = string.Empty;
             if (param != null)

@@ -30,6 +30,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
         /// </summary>
         /// <param name="fam">the family to add the parameter to</param>
         /// <param name="app">The Revit UIApplication</param>  
+        /// <returns>Whether the parameter is bound to the family category and its types were stamped.</returns>
         public static bool BindICONFamilyVersion(Family fam, int familyVersion, UIApplication app, bool newTransaction)
         {
             DefinitionFile myDefinitionFile = GetOrCreateSharedParamsFile(app.Application);
@@ -48,6 +49,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
                     // branch of UpdateParameter.
                     UpdateParameter(symbol, "ICONFamilyVersion", familyVersion.ToString(), app.ActiveUIDocument.Document, newTransaction);
                 }
+                return true;
             }
 
             return false;
@@ -63,12 +65,13 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
         /// <returns>Whether the update succeeded or not.</returns>
         public static bool UpdateParameter(Element element, string ParameterName, string ParameterValue, Document doc, bool newTransaction)
         {
+            Transaction trans = null;
             try
             {
                 Parameter param = element.LookupParameter(ParameterName);
                 if (param != null)
                 {
-                    Transaction trans = new Transaction(doc);
+                    trans = new Transaction(doc);
                     if (newTransaction)
                     {
                         trans.Start("Updating Parameter");
@@ -141,6 +144,12 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
             catch (Exception e)
             {
                 ISExceptionHandling.ManageException(e, MethodBase.GetCurrentMethod().Name, e.Message);
+                // The transaction started here is rolled back, so the document is not left in it.
+                if (trans != null && trans.GetStatus() == TransactionStatus.Started)
+                {
+                    trans.RollBack();
+                    trans.Dispose();
+                }
             }
 
             // Reached when the element has no parameter with this name, or after an exception.
@@ -204,6 +213,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
         /// <returns>Whether the bind succeeded or not.</returns>
         private static BindSharedParamResult BindSharedParam(UIApplication Uiapp, UIDocument doc, DefinitionFile myDefinitionFile, Category category, string paramName, string grpName, bool visible, bool instanceBinding, bool newTransaction)
         {
+            Transaction trans = null;
             try
             {
                 // Starts empty and gathers the categories the new binding will cover.
@@ -229,7 +239,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
                                 return BindSharedParamResult.eWrongBindingType;
                             }
 
-                            if (instanceBinding && eleBinding.GetType() != typeof(TypeBinding))
+                            if (!instanceBinding && eleBinding.GetType() != typeof(TypeBinding))
                             {
                                 return BindSharedParamResult.eWrongBindingType;
                             }
@@ -267,7 +277,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
 
                     // The Transaction object is created even when the caller owns the transaction.
                     // It is only started when newTransaction is true.
-                    Transaction trans = new Transaction(doc.Document);
+                    trans = new Transaction(doc.Document);
                     if (newTransaction)
                     {
                         trans.Start("Insert Binding");
@@ -314,6 +324,11 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
             catch (Exception e)
             {
                 ISExceptionHandling.ManageException(e, "SharedParamBinder.BindSharedParam", e.Message);
+                if (trans != null && trans.GetStatus() == TransactionStatus.Started)
+                {
+                    trans.RollBack();
+                    trans.Dispose();
+                }
                 return BindSharedParamResult.eFailed;
             }
         }
@@ -336,9 +351,12 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
             // the document is not changed, so no transaction is needed.
             try
             {
-                //Create the parameter
-                GetOrCreateSharedParamDefinition(GetOrCreateSharedParamsGroup(GetOrCreateSharedParamsFile(app), "ICON"),
-                SpecTypeId.String.Text, ParameterName, true);
+                //Create the parameter; the helpers log their own errors and return null
+                if (GetOrCreateSharedParamDefinition(GetOrCreateSharedParamsGroup(GetOrCreateSharedParamsFile(app), "ICON"),
+                SpecTypeId.String.Text, ParameterName, true) == null)
+                {
+                    return false;
+                }
             }
             catch (Exception)
             {
