@@ -34,7 +34,7 @@ namespace CalteVel.RevitCommands.Legacy.Services
                 if (updateTheParameters(uiApp, elements, false))
                 {
                     NotificationManager.Notify("Spec Importer",
-                    Prompts.DataImported + uiApp.ActiveUIDocument.Document.Title.ToString(), messageType.confirmation);
+                    Prompts.DataImported + uiApp.ActiveUIDocument.Document.Title, messageType.confirmation);
                 }
             }
             catch(Exception e)
@@ -87,8 +87,6 @@ namespace CalteVel.RevitCommands.Legacy.Services
 
             List<Element> familySuperseded = new List<Element>();
 
-            int unprocessed = 0;
-
             IList<FamilyInstance> elements = getFamilyInstanceList(uidoc, viewModel.Site);
 
 
@@ -98,19 +96,18 @@ namespace CalteVel.RevitCommands.Legacy.Services
                 {
                     if (element is FamilyInstance)
                     {
-                        FamilySymbol f = ((FamilyInstance)element).Symbol;
-                        Parameter myp = null;
-                        myp = f.LookupParameter(setBy);
+                        FamilySymbol symbol = element.Symbol;
+                        Parameter statusParameter = symbol.LookupParameter(setBy);
                         
-                        if (myp != null)
+                        if (statusParameter != null)
                         {
-                            string ms = myp.AsString();
-                            if (!string.IsNullOrEmpty(ms))
+                            string status = statusParameter.AsString();
+                            if (!string.IsNullOrEmpty(status))
                             {
                                 switch(setBy)
                                 {
                                     case "ICONItemStatus":
-                                        switch (ms)
+                                        switch (status)
                                         {
                                             case "Obsolete":
                                                 obsolete.Add(element);
@@ -124,7 +121,7 @@ namespace CalteVel.RevitCommands.Legacy.Services
                                         }
                                         break;
                                     case "ICONFamilyStatus":
-                                        switch (ms)
+                                        switch (status)
                                         {
                                             case "Current":
                                                 familyCurrent.Add(element);
@@ -135,7 +132,6 @@ namespace CalteVel.RevitCommands.Legacy.Services
                                         }
                                         break;
                                 }
-                                unprocessed++;
                             }
                         }
                     }
@@ -178,17 +174,15 @@ namespace CalteVel.RevitCommands.Legacy.Services
 
             UIDocument uidoc = uiApp.ActiveUIDocument;
 
-            IList<FamilyInstance> myents = getFamilyInstanceList(uidoc, viewModel.Site);
+            IList<FamilyInstance> instances = getFamilyInstanceList(uidoc, viewModel.Site);
 
-            if(myents.Count > 0)
+            if(instances.Count > 0)
             {
-                resetColors(uidoc, myents);
+                resetColors(uidoc, instances);
             }            
         }
         private static void changeColor(UIDocument doc, IList<Element> elements, Color myColor)
         {
-            List<ElementId> Ids = new List<ElementId>();
-
             foreach (Element myElement in elements)
             {
                 // Existing overrides are read first so only the line colour changes and other
@@ -200,10 +194,9 @@ namespace CalteVel.RevitCommands.Legacy.Services
                 doc.ActiveView.SetElementOverrides(myElement.Id, ogs);
             }
         }
-        private static void resetColors(UIDocument doc, IList<FamilyInstance> myents)
+        private static void resetColors(UIDocument doc, IList<FamilyInstance> instances)
         {
-            List<ElementId> Ids = new List<ElementId>();
-            foreach (Element myElement in myents)
+            foreach (Element myElement in instances)
             {
                 OverrideGraphicSettings ogs = doc.ActiveView.GetElementOverrides(myElement.Id);
                 // InvalidColorValue removes the colour override and keeps other overrides.
@@ -221,7 +214,6 @@ namespace CalteVel.RevitCommands.Legacy.Services
         {
             Document doc = uiApp.ActiveUIDocument.Document;
             UIDocument uiDoc = uiApp.ActiveUIDocument;
-            var properties = typeof(ItemSpec).GetProperties();
 
             if (!clear)
             {
@@ -360,36 +352,36 @@ namespace CalteVel.RevitCommands.Legacy.Services
             int updated = 0;
             int pass = 0;
             MainViewModel viewModel = SimpleIoc.Default.GetInstance<MainViewModel>();
-            List<SpecImportPost> ff = new List<SpecImportPost>();
-            List<SpecImportPost> fe = new List<SpecImportPost>();
+            List<SpecImportPost> posts = new List<SpecImportPost>();
+            List<SpecImportPost> unversionedPosts = new List<SpecImportPost>();
 
             foreach (Element element in elements)
             {
-                string great = getItemClassification(element);  
-                if(checkClassification(great))
+                string classification = getItemClassification(element);  
+                if(checkClassification(classification))
                 {
-                    string ICON_FAMILYVERSION = string.Empty;
+                    string familyVersion = string.Empty;
                     var iconFamilyVersion = element.LookupParameter("ICONFamilyVersion");
                     if (iconFamilyVersion != null)
                     {
-                        ICON_FAMILYVERSION = iconFamilyVersion.AsString();
+                        familyVersion = iconFamilyVersion.AsString();
                     }
 
                     // Elements with a version already set are sent with that version; those
                     // without are sent with "1" and handled according to the dialog answer below.
-                    if (!string.IsNullOrWhiteSpace(ICON_FAMILYVERSION))
+                    if (!string.IsNullOrWhiteSpace(familyVersion))
                     {
-                        ff.Add(new SpecImportPost()
+                        posts.Add(new SpecImportPost()
                         {
-                            Classification = great,
-                            ICONFamilyVersion = ICON_FAMILYVERSION
+                            Classification = classification,
+                            ICONFamilyVersion = familyVersion
                         });
                     }
                     else
                     {
-                        fe.Add(new SpecImportPost()
+                        unversionedPosts.Add(new SpecImportPost()
                         {
-                            Classification = great,
+                            Classification = classification,
                             ICONFamilyVersion = "1"
                         });
                     }
@@ -399,12 +391,11 @@ namespace CalteVel.RevitCommands.Legacy.Services
             bool setFamilyVersion = false;
             bool cancel = false;
 
-            if(fe.Count > 0)
+            if(unversionedPosts.Count > 0)
             {
                 if (!clear)
                 {
-                    DialogResult res;
-                    res = MessageBox.Show($"The Specification Importer has found that one or more Families do not currently have a Family Version set.{Environment.NewLine}{Environment.NewLine}" +
+                    DialogResult res = MessageBox.Show($"The Specification Importer has found that one or more Families do not currently have a Family Version set.{Environment.NewLine}{Environment.NewLine}" +
                         $"You now have three options:{Environment.NewLine}{Environment.NewLine}" +
                         $"1. If you would like to set the empty Family Version numbers to the latest Family Version as set on the Specs & Standards website, please click ‘Yes’.{Environment.NewLine}{Environment.NewLine}" +
                         $"2. To set the empty Family Version numbers to 1 so that you can then manually check the Family Versions, please click ‘No’.{Environment.NewLine}{Environment.NewLine}" +
@@ -426,15 +417,15 @@ namespace CalteVel.RevitCommands.Legacy.Services
             // On Cancel, elements without a version are left out of the request, so no spec will
             // be found for them and they are not updated. When clearing they are always included
             // so their data can be removed.
-            if((fe.Count > 0 && !cancel) || clear)
+            if((unversionedPosts.Count > 0 && !cancel) || clear)
             {
-                ff.AddRange(fe);
+                posts.AddRange(unversionedPosts);
             }
             
 
             // Distinct on SpecImportPost compares by reference unless that type overrides
             // equality, so duplicates with equal values may still be sent.
-            var content = new StringContent(JsonConvert.SerializeObject(ff.Distinct()), Encoding.UTF8, "application/x-www-form-urlencoded");
+            var content = new StringContent(JsonConvert.SerializeObject(posts.Distinct()), Encoding.UTF8, "application/x-www-form-urlencoded");
             List<ItemSpec> specs = new List<ItemSpec>();
             var specResult = ICONAPI.PostAndHandleErrors<ItemSpecResult>(Queries.ItemSpec
                     .AddQuery("ClientAppVersionId",
@@ -464,37 +455,37 @@ namespace CalteVel.RevitCommands.Legacy.Services
                 {
                     try
                     {
-                        string ICON_FAMILYVERSION = string.Empty;
+                        string familyVersion = string.Empty;
 
                         var iconFamilyVersion = element.LookupParameter("ICONFamilyVersion");
                         if (iconFamilyVersion != null)
                         {
-                            ICON_FAMILYVERSION = iconFamilyVersion.AsString();
+                            familyVersion = iconFamilyVersion.AsString();
                         }
 
                         // The service result is matched by containment rather than equality, then
                         // the highest item version and, within that, the highest family version
                         // wins.
-                        var accessor = specs
+                        var spec = specs
                         .Where(i => i.ICONClassificationIDVersion.Contains(combinedClassification))
                         .OrderByDescending(i => i.ICONItemVersion)
                         .ThenByDescending(i => i.ICONFamilyVersion)  //get the latest version of both
                         .FirstOrDefault();
 
-                        if (accessor != null)
+                        if (spec != null)
                         {                            
                             // When the user chose No, elements that had no family version get
                             // version 1 instead of the latest one; a version of -1 is left as
                             // returned. The spec is copied first, as types that have a version may
                             // share it.
-                            if(fe.Count > 0 && !setFamilyVersion && !clear && !cancel)
+                            if(unversionedPosts.Count > 0 && !setFamilyVersion && !clear && !cancel)
                             {
-                                if(string.IsNullOrWhiteSpace(ICON_FAMILYVERSION))
+                                if(string.IsNullOrWhiteSpace(familyVersion))
                                 {
-                                    if (accessor.ICONFamilyVersion != -1)
+                                    if (spec.ICONFamilyVersion != -1)
                                     {
-                                        accessor = JsonConvert.DeserializeObject<ItemSpec>(JsonConvert.SerializeObject(accessor));
-                                        accessor.ICONFamilyVersion = 1;
+                                        spec = JsonConvert.DeserializeObject<ItemSpec>(JsonConvert.SerializeObject(spec));
+                                        spec.ICONFamilyVersion = 1;
                                     }
                                 }
                             }
@@ -505,9 +496,9 @@ namespace CalteVel.RevitCommands.Legacy.Services
                                 // is -1.
                                 if (setFamilyVersion)
                                 {
-                                    if (accessor.ICONFamilyVersion != -1)
+                                    if (spec.ICONFamilyVersion != -1)
                                     {
-                                        accessor.ICONFamilyStatus = "Current";
+                                        spec.ICONFamilyStatus = "Current";
                                     }
                                 }
                             }
@@ -515,7 +506,7 @@ namespace CalteVel.RevitCommands.Legacy.Services
                             // The family version parameter is written when the user chose Yes or
                             // No, but not when they cancelled or there were no unversioned
                             // elements.
-                            updateParameters(element, accessor, clear,(setFamilyVersion || (!cancel && fe.Count > 0)), uiApp,false);
+                            updateParameters(element, spec, clear,(setFamilyVersion || (!cancel && unversionedPosts.Count > 0)), uiApp,false);
                             updated++;                            
                         }
                     }
@@ -545,13 +536,13 @@ namespace CalteVel.RevitCommands.Legacy.Services
         /// Collects the types tied to the configured site: loadable family types first, then wall,
         /// roof and floor types.
         /// </summary>
-        private static IList<Element> GetUrlElements(UIDocument Document, string url)
+        private static IList<Element> GetUrlElements(UIDocument uidoc, string url)
         {
-            IList<Element> elements = getAllElements(Document);                        
+            IList<Element> elements = getAllElements(uidoc);                        
             string url_param_name = getSharedParameterNameFromURL(url);
             ElementId parameterID = getSharedParameterID(elements, url_param_name);            
-            List<Element> symbolList = getSymbols(Document.Application, parameterID, url);
-            List<Element> systemFamilies = getSystemFamilies(Document.Application, parameterID, url);
+            List<Element> symbolList = getSymbols(uidoc.Application, parameterID, url);
+            List<Element> systemFamilies = getSystemFamilies(uidoc.Application, parameterID, url);
             symbolList.AddRange(systemFamilies);
             return symbolList;
         }
@@ -629,11 +620,10 @@ namespace CalteVel.RevitCommands.Legacy.Services
             {
                 if (e is FamilySymbol)
                 {
-                    FamilySymbol fsy = null;
-                    fsy = (FamilySymbol)e;
-                    if (!list.Contains(fsy))
+                    FamilySymbol symbol = (FamilySymbol)e;
+                    if (!list.Contains(symbol))
                     {
-                        list.Add(fsy);
+                        list.Add(symbol);
                     }
                 }
 
@@ -641,12 +631,12 @@ namespace CalteVel.RevitCommands.Legacy.Services
 
             return list;
         }
-        private static List<Element> getSystemFamilies(Autodesk.Revit.UI.UIApplication uiApp, ElementId parameterID, string parameter)
+        private static List<Element> getSystemFamilies(Autodesk.Revit.UI.UIApplication uiApp, ElementId parameterID, string url)
         {
             List<Element> elementList = new List<Element>();
-            elementList.AddRange(getWalls(uiApp, parameterID, parameter));
-            elementList.AddRange(getRoofs(uiApp, parameterID, parameter));
-            elementList.AddRange(getFloors(uiApp, parameterID, parameter));
+            elementList.AddRange(getWalls(uiApp, parameterID, url));
+            elementList.AddRange(getRoofs(uiApp, parameterID, url));
+            elementList.AddRange(getFloors(uiApp, parameterID, url));
             return elementList;
         }
         private static IList<Element> GetElementsWithSharedParameterPopulated(UIDocument doc, ElementId paramID,string url)
@@ -981,12 +971,12 @@ namespace CalteVel.RevitCommands.Legacy.Services
         /// Same lookup as getSymbols but keeps placed FamilyInstance elements. Errors are reported
         /// and an empty or partial list is returned instead of throwing.
         /// </summary>
-        private static IList<FamilyInstance> getFamilyInstanceList(UIDocument Document, string url)
+        private static IList<FamilyInstance> getFamilyInstanceList(UIDocument uidoc, string url)
         {
             List<FamilyInstance> list = new List<FamilyInstance>();
             try
             {
-                IList<Element> elements = getAllElements(Document);
+                IList<Element> elements = getAllElements(uidoc);
                 string url_param_name = getSharedParameterNameFromURL(url);
                 ElementId parameterID = getSharedParameterID(elements, url_param_name);
                 IList<Element> elementList = new List<Element>();
@@ -994,25 +984,24 @@ namespace CalteVel.RevitCommands.Legacy.Services
                 if (parameterID != null)
                 {
                     //this method will only return FamilyInstances and not wallTypes which is why we need to do the wallType stuff    
-                    elementList = GetElementsWithSharedParameterPopulated(Document, parameterID, url);
+                    elementList = GetElementsWithSharedParameterPopulated(uidoc, parameterID, url);
                 }
 
                 if (elementList.Count == 0)//this is the no shared params area
                 {
                     //This is used for structural framing in some libraries. Their shared parameter can be blank so we do a builtin parameter check for their uri
-                    elementList = GetElementsWithBuiltInParameter(Document, url);
+                    elementList = GetElementsWithBuiltInParameter(uidoc, url);
                 }
 
                 foreach (Element e in elementList)
                 {
                     if (e is FamilyInstance)
                     {
-                        FamilyInstance fsy = null;
-                        fsy = (FamilyInstance)e;
+                        FamilyInstance instance = (FamilyInstance)e;
 
-                        if (!list.Contains(fsy))
+                        if (!list.Contains(instance))
                         {
-                            list.Add(fsy);
+                            list.Add(instance);
                         }
                     }
                 }
