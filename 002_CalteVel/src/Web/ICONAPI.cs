@@ -117,7 +117,7 @@ namespace CalteVel.Web
             }
             catch (HttpRequestException)
             {
-                SignOutResult result = SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
+                SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
 
                 SimpleIoc.Default.GetInstance<MainViewModel>().ShowMessageBox("Could not contact the server, please check your internet connection and try again.");
 
@@ -125,7 +125,7 @@ namespace CalteVel.Web
             }
             catch (WebServices.NotAuthenticatedException)
             {
-                SignOutResult result = SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
+                SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
 
                 SimpleIoc.Default.GetInstance<MainViewModel>().ShowMessageBox("You signed in on another device and have been signed out of this one." + Environment.NewLine + "Please sign in again if you wish to use ICON CAD File Library on this device.");
 
@@ -145,15 +145,10 @@ namespace CalteVel.Web
         public static async Task<FullSearch> GetFullSearch()
         {
 			//Get the full search with the Revit version as parameter
-			FullSearch search = await ICONAPI.GetAndHandleErrorsAsync<FullSearch>(
+			return await ICONAPI.GetAndHandleErrorsAsync<FullSearch>(
                 Queries.FullSearch
 				.AddQuery(Queries.pRevitVersion, Global.controlledApplication.VersionNumber+" "+Global.controlledApplication.VersionBuild),
                 CancellationToken.None);
-
-            if (search == null)
-                return null;
-
-            return search;
 
         }
 
@@ -175,7 +170,7 @@ namespace CalteVel.Web
             }
             catch (HttpRequestException)
             {
-                SignOutResult result = SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
+                SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
 
                 SimpleIoc.Default.GetInstance<MainViewModel>().ShowMessageBox("Could not contact the server, please check your internet connection and try again.");
 
@@ -183,7 +178,7 @@ namespace CalteVel.Web
             }
             catch (WebServices.NotAuthenticatedException)
             {
-                SignOutResult result = SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
+                SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
 
                 SimpleIoc.Default.GetInstance<MainViewModel>().ShowMessageBox("You have signed in on another device and are now being returned to the login screen." + Environment.NewLine + "Please sign in again if you wish to use ICON CAD File Library on this device.");
                     
@@ -227,7 +222,6 @@ namespace CalteVel.Web
             }
             catch (WebServices.NotAuthenticatedException)
             {
-                viewModel = SimpleIoc.Default.GetInstance<MainViewModel>();
                 viewModel.SignOut(silently: false);
 
                 viewModel.ShowMessageBox("You have signed in on another device and are now being returned to the login screen." + Environment.NewLine + "Please sign in again if you wish to use ICON CAD File Library on this device.");
@@ -261,7 +255,7 @@ namespace CalteVel.Web
             }
             catch (HttpRequestException)
             {
-                SignOutResult result = SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
+                SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
 
                 SimpleIoc.Default.GetInstance<MainViewModel>().ShowMessageBox("Could not contact the server, please check your internet connection and try again.");
                     
@@ -269,7 +263,7 @@ namespace CalteVel.Web
             }
             catch (WebServices.NotAuthenticatedException)
             {
-                SignOutResult result = SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
+                SimpleIoc.Default.GetInstance<MainViewModel>().SignOut(silently: false);
 
                 SimpleIoc.Default.GetInstance<MainViewModel>().ShowMessageBox("You have signed in on another device and are now being returned to the login screen." + Environment.NewLine + "Please sign in again if you wish to use ICON CAD File Library on this device.");
 

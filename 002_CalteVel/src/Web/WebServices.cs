@@ -155,10 +155,7 @@ namespace CalteVel.Web
         {
             HttpResponseMessage response = httpClient.PostAsync(uri, content).GetAwaiter().GetResult();
 
-            Task<T> result = WebResponseToType<T>(response);
-
-            // The async method never returns null, so this always waits on the result.
-            return result == null ? Activator.CreateInstance<T>() : result.GetAwaiter().GetResult();
+            return WebResponseToType<T>(response).GetAwaiter().GetResult();
 
         }
 
@@ -212,11 +209,9 @@ namespace CalteVel.Web
                         //Need to throw an error and end the operation.
                         throw new FileMaybeNotFoundException("404");
                     }
-                    // The response content object creates a stream for us.
-                    Stream returnStream = await response.Content.ReadAsStreamAsync();
-
-                    // This should be all that is needed here, the caller will read the data
-                return returnStream;
+                    // The response content object creates a stream for us; the caller will read
+                    // the data.
+                    return await response.Content.ReadAsStreamAsync();
                 }
                 else if (intStatusCode == 406)
                 {
