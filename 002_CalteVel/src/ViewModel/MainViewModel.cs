@@ -783,7 +783,7 @@ namespace CalteVel.ViewModel
             {
                 foreach (var result in FullSearch.FileTypeSection)
                 {
-                    result.ischecked = type.ischecked ? true : false;
+                    result.ischecked = type.ischecked;
                 }
             }
         }
@@ -905,7 +905,7 @@ namespace CalteVel.ViewModel
             }
         }
 
-        private void SetDiscplines()
+        private void SetDisciplines()
         {
             if ((SelectedDisciplineType != null) && (SelectedDisciplineType.disciplines != null))
             {
@@ -1605,7 +1605,7 @@ namespace CalteVel.ViewModel
                 {
                     selectedDisciplineType = value;
                     NotifyPropertyChanged("SelectedDisciplineType");
-                    SetDiscplines();
+                    SetDisciplines();
                 }
             }
         }

@@ -83,7 +83,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
                             // parameters receive the value unchanged.
                             if (string.IsNullOrEmpty(ParameterValue))
                             {
-                                param.Set(Convert.ToDouble(0));
+                                param.Set(0.0);
                                 if (newTransaction)
                                 {
                                     trans.Commit();
@@ -105,7 +105,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
                         case StorageType.Integer:
                             if (string.IsNullOrEmpty(ParameterValue))
                             {
-                                param.Set(Convert.ToInt32(0));
+                                param.Set(0);
                                 if (newTransaction)
                                 {
                                     trans.Commit();
@@ -218,7 +218,6 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
             {
                 // Starts empty and gathers the categories the new binding will cover.
                 CategorySet catSet = Uiapp.Application.Create.NewCategorySet();
-                Category cat = category;
 
                 // Check if ParameterName parameter is already bound.
                 DefinitionBindingMapIterator ite = doc.Document.ParameterBindings.ForwardIterator();
@@ -232,7 +231,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
                     if (paramName.Equals(def.Name, StringComparison.CurrentCultureIgnoreCase))
                     {
                         //check if category of current is already added
-                        if (eleBinding.Categories.Contains(cat))
+                        if (eleBinding.Categories.Contains(category))
                         {
                             if (instanceBinding && eleBinding.GetType() != typeof(InstanceBinding))
                             {
@@ -261,7 +260,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
                 }
 
                 {
-                    catSet.Insert(cat);
+                    catSet.Insert(category);
 
 
                     //Create the Parameter
@@ -342,9 +341,7 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
         /// <returns>Whether the parameter creation in session succeeded or not.</returns>
         public static bool CreateParameter(String ParameterName, Document doc, UIApplication Uiapp)
         {
-            Autodesk.Revit.ApplicationServices.Application app = null;
-
-            app = Uiapp.Application;
+            Autodesk.Revit.ApplicationServices.Application app = Uiapp.Application;
             doc = Uiapp.ActiveUIDocument.Document;
 
             // Only the definition is written to the shared parameter file. Nothing is bound and
@@ -373,27 +370,27 @@ namespace CalteVel.RevitCommands.Legacy.Utilities
         /// <returns>The current definition file</returns>
         public static DefinitionFile GetOrCreateSharedParamsFile(Autodesk.Revit.ApplicationServices.Application app)
         {
-            string m_fileName = string.Empty;
+            string fileName = string.Empty;
 
             try
             {
-                m_fileName = app.SharedParametersFilename;
+                fileName = app.SharedParametersFilename;
 
                 // Any shared parameter file other than ICONParameters.txt is replaced for the
                 // whole session. This also happens when no file is set or the file cannot be
                 // opened.
-                if (m_fileName == string.Empty || app.OpenSharedParameterFile() == null || !m_fileName.Contains("ICONParameters.txt"))
+                if (fileName == string.Empty || app.OpenSharedParameterFile() == null || !fileName.Contains("ICONParameters.txt"))
                 {
                     // set the ParameterFilename of the current document as dummy txt file
-                    m_fileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ICONParameters.txt");
-                    app.SharedParametersFilename = m_fileName;
+                    fileName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ICONParameters.txt");
+                    app.SharedParametersFilename = fileName;
 
                     // OpenSharedParameterFile returns null when the file is missing or unreadable.
                     // An empty file is then created and opened.
                     if (app.OpenSharedParameterFile() == null)
                     {
-                        new StreamWriter(m_fileName).Close();
-                        app.SharedParametersFilename = m_fileName;
+                        new StreamWriter(fileName).Close();
+                        app.SharedParametersFilename = fileName;
                         return app.OpenSharedParameterFile();
                     }
                     else
