@@ -64,20 +64,19 @@ namespace CustomActionLibrary
 
         private void writeLog(string message)
         {
-            string errorDir = "";
-            errorDir = @"\customactionlib_error.log";
+            string errorDir = @"\customactionlib_error.log";
 
-            string homeDrive = Environment.GetEnvironmentVariable("HOMEDRIVE")
+            string logPath = Environment.GetEnvironmentVariable("HOMEDRIVE")
                 + errorDir;
-            File.WriteAllText(homeDrive
+            File.WriteAllText(logPath
                 , string.Format("{0} - {1}", DateTime.Now.ToString(), message)
                 , System.Text.Encoding.UTF8);
         }
 
         private void ClearRegistry()
         {
-            RegistryKey hklm = Registry.CurrentUser;
-            hklm.DeleteSubKeyTree(@"Software\ICON\",false);
+            RegistryKey currentUser = Registry.CurrentUser;
+            currentUser.DeleteSubKeyTree(@"Software\ICON\",false);
         }
     }
 }

@@ -47,7 +47,7 @@ namespace CalteVel
 
             // Builds the WPF application and registers the dockable pane; Revit only accepts pane
             // registration during startup.
-            ICONBIMRevit appStartup = new ICONBIMRevit(ref application);
+            new ICONBIMRevit(ref application);
             CreateToolbar(ref application);
             // Revit API calls from the pane must go through this external event, because they are
             // only valid inside Revit's own API context.
@@ -97,12 +97,6 @@ namespace CalteVel
                 }
                 this.mainWindow = new ICONBIM();
             }
-
-            var paneData = new DockablePaneProviderData();
-            paneData.FrameworkElement = this.mainWindow;
-            paneData.InitialState = new DockablePaneState();
-            paneData.InitialState.DockPosition = DockPosition.Tabbed;
-            paneData.InitialState.TabBehind = DockablePanes.BuiltInDockablePanes.ProjectBrowser;
 
             var paneId = new DockablePaneId(new Guid("{9e5b6e68-31b6-41f5-bb85-ab0425cadeef}"));
             revitApp.RegisterDockablePane(paneId, "IconBIM Family Library", mainWindow);

@@ -96,8 +96,6 @@ namespace CalteVel.Views
 				var item = (sender as ListBoxItem).Content as Item;
 				if (item != null)
 				{
-					new CancellationTokenSource();
-					string ClassFolder = Path.Combine(Properties.Settings.Default.LocalLibrary, item.classification);
 					// Global.dragFamily is set before DoDragDrop so the drop handler can reach the
 					// dragged item.
 					Global.dragFamily = item;
